@@ -27,3 +27,7 @@ Console.WriteLine("With CNY holidays:");
 Console.WriteLine($"{"spot",8}{"PV",14}{"DELTA",12}{"GAMMA",12}{"VEGA",12}{"RHO",12}{"THETA",12}");
 foreach (var (spot, g) in api.CalcPlatform_SnowballScenario(calcIn))
     Console.WriteLine($"{spot,8}{g.PV,14:F2}{g.DELTA,12:F2}{g.GAMMA,12:F2}{g.VEGA,12:F2}{g.RHO,12:F2}{g.THETA,12:F2}");
+
+calcIn.spots = new double[] { 100 };
+calcIn.scenarioCount = 1;
+Console.WriteLine($"KO coupon for PV 0 at 100: {api.CalcPlatform_Infer(calcIn, 0, false, CalcTarget.KO_COUPON):P2}");

@@ -73,6 +73,23 @@ namespace CxxCalcLib.Tests
         }
 
         [Fact]
+        public void InferSolvesTheKoCouponForATargetPv()
+        {
+            var calcIn = Snowball("CNY", 100);
+            var coupon = api.CalcPlatform_Infer(calcIn, 0, false, CalcTarget.KO_COUPON);
+            calcIn.koCoupons = Enumerable.Repeat(coupon, 12).ToArray();
+            Assert.Equal(0, api.CalcPlatform_SnowballScenario(calcIn)[100].PV, 1e-3);
+
+            calcIn.koCoupons = Enumerable.Range(0, 12).Select(k => k < 6 ? 0.2 : double.NaN).ToArray();
+            var later = api.CalcPlatform_Infer(calcIn, 30_000, true, CalcTarget.KO_COUPON);
+            Assert.True(double.IsNaN(calcIn.koCoupons[11]));
+            calcIn.koCoupons = Enumerable.Range(0, 12).Select(k => k < 6 ? 0.2 : later).ToArray();
+            Assert.Equal(30_000, api.CalcPlatform_SnowballScenario(calcIn)[100].PV, 1e-3);
+
+            Assert.True(double.IsNaN(api.CalcPlatform_Infer(calcIn, 1e9, false, CalcTarget.KO_COUPON)));
+        }
+
+        [Fact]
         public void SelfCheckIsTheBlackScholesPut()
         {
             Assert.InRange(api.CalcPlatform_Test(), 6.438, 6.478);

@@ -215,6 +215,57 @@ void CalcPlatform_SnowballScenario(TERMS_PARAMS, const char *greekType, double *
     free(s);
 }
 
+static void put(double *term, double x, int nan_only)
+{
+    if (!nan_only || isnan(*term)) *term = x;
+}
+
+/* PV at spots[0] (or initialSpot) with x in the term that target names; the caller's arrays stay. */
+static double pv_with(const Terms *t, int target, double x, int nan_only)
+{
+    int n = count_items(t->koObsDateStr);
+    double barriers[n + 1], coupons[n + 1];
+    Terms w = *t;
+    for (int k = 0; k < n; k++) {
+        barriers[k] = at(t->koBarriers, k);
+        coupons[k] = at(t->koCoupons, k);
+        if (target == 6) put(&barriers[k], x, nan_only);
+        if (target <= 2) put(&coupons[k], x, nan_only);
+    }
+    w.koBarriers = barriers;
+    w.koCoupons = coupons;
+    double *scalars[11] = { 0, &w.maturityCoupon, 0, &w.maturityCoupon, 0, &w.kiBarrier, 0, &w.kiStrike, &w.v, &w.r, &w.q };
+    if (scalars[target]) put(scalars[target], x, nan_only);
+    Solution *s = malloc(sizeof(Solution));
+    solve(&w, s);
+    double pv = value_at(s, s->v0, t->spots && t->scenarioCount > 0 ? t->spots[0] : t->initialSpot) * t->amount;
+    free(s);
+    return pv;
+}
+
+/* Bisection over the term's bracket (CalcTarget, enum.cs); NaN without a sign change and for KI_COUPON. */
+double CalcPlatform_Infer(TERMS_PARAMS, double target_pv, int nan_only, int clacTarget)
+{
+    static const double LOW[11] = { 0, -1, -1, -1, 0, 0.01, 0.01, 0.01, 0.001, -0.5, -0.5 };
+    static const double HIGH[11] = { 0, 1, 1, 1, 0, 3, 3, 3, 2, 0.5, 0.5 };
+    Terms t = TERMS_FILL;
+    if (clacTarget < 1 || clacTarget > 10 || clacTarget == 4) return NAN;
+    double scale = clacTarget >= 5 && clacTarget <= 7 ? initialSpot : 1;
+    double lo = LOW[clacTarget] * scale, hi = HIGH[clacTarget] * scale;
+    double fLo = pv_with(&t, clacTarget, lo, nan_only) - target_pv, fHi = pv_with(&t, clacTarget, hi, nan_only) - target_pv;
+    if (!(fLo * fHi <= 0)) return NAN;
+    for (int i = 0; i < 60; i++) {
+        double mid = (lo + hi) / 2, fMid = pv_with(&t, clacTarget, mid, nan_only) - target_pv;
+        if ((fMid < 0) == (fLo < 0)) {
+            lo = mid;
+            fLo = fMid;
+        } else {
+            hi = mid;
+        }
+    }
+    return (lo + hi) / 2;
+}
+
 /* A European put written as this product, already knocked in: Black-Scholes gives 6.458. */
 double CalcPlatform_Test(void)
 {
