@@ -42,7 +42,7 @@ typedef struct {
 static const int KO_DIR[7] = { 0, 1, 0, -1, 0, 1, -1 };
 static const int KI_DIR[7] = { 0, 0, 1, 0, -1, -1, 1 };
 
-/* Value of the market's value layer at step 0 and step 1 on a grid in ln S. */
+/* The layer that isKnockedIn picks, at step 0 and step 1, on a grid in ln S from lo by dx. */
 typedef struct { double lo, dx, v0[NODES], v1[NODES]; } Solution;
 
 typedef struct { char *market; long *days; int count; } Calendar;
