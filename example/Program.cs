@@ -16,7 +16,7 @@ var calcIn = new CalcIn
     koFractions = Enumerable.Range(1, 12).Select(m => m / 12.0).ToArray(), activeKoObsCount = 3,
     koPayoffParticipation = 1, kiBarrier = 75, kiStrike = 100, kiParticipationRate = 1, maturityCoupon = 0.2,
     amount = 1_000_000, spots = spots, scenarioCount = spots.Length, r = 0.02, q = 0, v = 0.2,
-    greekType = "PV,DELTA,GAMMA,VEGA,RHO,THETA" // no spaces
+    greekType = "PV,DELTA,GAMMA,VEGA,RHO,THETA"
 };
 
 Console.WriteLine($"PV at 100, weekends only: {api.CalcPlatform_SnowballScenario(calcIn)[100].PV:F2}");

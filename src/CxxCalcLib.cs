@@ -57,9 +57,8 @@ namespace CxxCalcLib
         }
 
         /// <summary>
-        /// Keyed by spot value, so two equal entries in spots make Add throw. calcIn.spots must
-        /// hold at least scenarioCount entries here, even though the native side may fill in
-        /// default spots when given null.
+        /// Keyed by spot value, so two equal entries in spots share one result. When calcIn.spots
+        /// is null the keys are the native side's default spots, 0.60 to 1.40 of initialSpot.
         /// </summary>
         public Dictionary<double, SnowballScenarioResult> CalcPlatform_SnowballScenario(CalcIn calcIn)
         {
@@ -83,13 +82,11 @@ namespace CxxCalcLib
                 );
 
             Dictionary<double, SnowballScenarioResult> dicResult = new Dictionary<double, SnowballScenarioResult>();
-            // Split keeps spaces, so "PV, DELTA" produces " DELTA" and hits the default throw. The
-            // string must be written without spaces, for example "PV,DELTA".
-            var arrGreekType = calcIn.greekType.Split(",");
+            var arrGreekType = calcIn.greekType.Split(",", StringSplitOptions.TrimEntries);
             var dicGreekType_len = 6;
             for (int i = 0; i < calcIn.scenarioCount; i++)
             {
-                var spots = calcIn.spots[i];
+                var spots = calcIn.spots != null ? calcIn.spots[i] : calcIn.initialSpot * (0.6 + 0.8 * i / Math.Max(calcIn.scenarioCount - 1, 1));
                 var scenarioResult = new SnowballScenarioResult();
 
                 int j = 0;
@@ -111,7 +108,7 @@ namespace CxxCalcLib
                     j++;
                 }
 
-                dicResult.Add(spots, scenarioResult);
+                dicResult[spots] = scenarioResult;
             }
             return dicResult;
         }

@@ -42,10 +42,16 @@ namespace CxxCalcLib.Tests
             Assert.True(result[60].PV < result[80].PV && result[80].PV < result[100].PV);
             Assert.True(result[100].DELTA > 0);
 
-            calcIn.greekType = "DELTA,PV";
+            calcIn.greekType = "DELTA, PV";
             var swapped = api.CalcPlatform_SnowballScenario(calcIn);
             Assert.Equal(result[100].PV, swapped[100].PV);
             Assert.Equal(result[100].DELTA, swapped[100].DELTA);
+
+            // Null spots take the default spread, 0.60 to 1.40 of initialSpot.
+            calcIn.spots = null!;
+            var defaults = api.CalcPlatform_SnowballScenario(calcIn);
+            Assert.Equal(new[] { 60.0, 100, 140 }, defaults.Keys);
+            Assert.Equal(result[100].PV, defaults[100].PV);
         }
 
         [Fact]
@@ -93,15 +99,6 @@ namespace CxxCalcLib.Tests
         public void SelfCheckIsTheBlackScholesPut()
         {
             Assert.InRange(api.CalcPlatform_Test(), 6.438, 6.478);
-        }
-
-        [Fact]
-        public void GreekTypeWithSpacesAndRepeatedSpotsThrow()
-        {
-            var calcIn = Snowball("CNY", 100);
-            calcIn.greekType = "PV, DELTA";
-            Assert.Throws<Exception>(() => api.CalcPlatform_SnowballScenario(calcIn));
-            Assert.Throws<ArgumentException>(() => api.CalcPlatform_SnowballScenario(Snowball("CNY", 100, 100)));
         }
     }
 }

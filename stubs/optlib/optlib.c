@@ -183,7 +183,7 @@ void CalcPlatform_SnowballScenario(TERMS_PARAMS, const char *greekType, double *
     Terms t = TERMS_FILL, bumped;
     int want[6], count = 0, asked[6] = { 0 };
     char *list = strdup(greekType ? greekType : "");
-    for (char *name = strtok(list, ","); name && count < 6; name = strtok(NULL, ",")) {
+    for (char *name = strtok(list, ", "); name && count < 6; name = strtok(NULL, ", ")) {
         want[count] = -1;
         for (int g = 0; g < 6; g++)
             if (strcmp(name, names[g]) == 0) asked[want[count] = g] = 1;
