@@ -182,8 +182,9 @@ void CalcPlatform_SnowballScenario(TERMS_PARAMS, const char *greekType, double *
     static const char *names[6] = { "PV", "DELTA", "GAMMA", "VEGA", "RHO", "THETA" };
     Terms t = TERMS_FILL, bumped;
     int want[6], count = 0, asked[6] = { 0 };
+    const char *separators = ", \t\n\v\f\r"; /* commas, and the whitespace the library trims */
     char *list = strdup(greekType ? greekType : "");
-    for (char *name = strtok(list, ", "); name && count < 6; name = strtok(NULL, ", ")) {
+    for (char *name = strtok(list, separators); name && count < 6; name = strtok(NULL, separators)) {
         want[count] = -1;
         for (int g = 0; g < 6; g++)
             if (strcmp(name, names[g]) == 0) asked[want[count] = g] = 1;
