@@ -119,7 +119,7 @@ namespace CxxCalcLib
         /// </summary>
         public double CalcPlatform_Infer(CalcIn calcIn, double target_pv, bool nan_only, CalcTarget clacTarget)
         {
-            var calcTarget = CxxPinvoke.CalcPlatform_Infer(
+            return CxxPinvoke.CalcPlatform_Infer(
                 calcIn.market,
                 calcIn.startDate, calcIn.valueDate,
                 calcIn.barrierType,
@@ -134,7 +134,6 @@ namespace CxxCalcLib
                 nan_only, //是否仅处理NaN值
                 clacTarget //计算目标
                 );
-            return calcTarget;
         }
 
         /// <summary>
