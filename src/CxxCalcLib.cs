@@ -115,9 +115,9 @@ namespace CxxCalcLib
 
         /// <summary>
         /// The whole of calcIn is passed to the engine, including the term being solved for;
-        /// clacTarget picks which term the engine solves. greekType is not used here.
+        /// calcTarget picks which term the engine solves. greekType is not used here.
         /// </summary>
-        public double CalcPlatform_Infer(CalcIn calcIn, double target_pv, bool nan_only, CalcTarget clacTarget)
+        public double CalcPlatform_Infer(CalcIn calcIn, double target_pv, bool nan_only, CalcTarget calcTarget)
         {
             return CxxPinvoke.CalcPlatform_Infer(
                 calcIn.market,
@@ -132,7 +132,7 @@ namespace CxxCalcLib
                 calcIn.r, calcIn.q, calcIn.v,
                 target_pv, //目标PV
                 nan_only, //是否仅处理NaN值
-                clacTarget //计算目标
+                calcTarget //计算目标
                 );
         }
 

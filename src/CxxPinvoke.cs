@@ -54,7 +54,7 @@ namespace CxxCalcLib
 
 
         /// <summary>
-        /// Returns the one solved value of the term selected by clacTarget that gives target_pv. It
+        /// Returns the one solved value of the term selected by calcTarget that gives target_pv. It
         /// shares the first 26 parameters with the scenario call, so any change to one list must be
         /// made to the other too.
         /// </summary>
@@ -87,7 +87,7 @@ namespace CxxCalcLib
             double v,    //波动率，v 的口径是“百分比的小数形式”；例如 25.43% 要传 0.2543，而不是 25.43。calc_vol 之前也会先 unwrap 成小数再进入 FDM。
             double target_pv //目标PV
             , bool nan_only //是否仅处理NaN值 true, else false
-            , CalcTarget clacTarget //计算目标
+            , CalcTarget calcTarget //计算目标
             );
 
         /// <summary>

@@ -245,18 +245,18 @@ static double pv_with(const Terms *t, int target, double x, int nan_only)
 }
 
 /* Bisection over the term's bracket (CalcTarget, enum.cs); NaN without a sign change and for KI_COUPON. */
-double CalcPlatform_Infer(TERMS_PARAMS, double target_pv, int nan_only, int clacTarget)
+double CalcPlatform_Infer(TERMS_PARAMS, double target_pv, int nan_only, int calcTarget)
 {
     static const double LOW[11] = { 0, -1, -1, -1, 0, 0.01, 0.01, 0.01, 0.001, -0.5, -0.5 };
     static const double HIGH[11] = { 0, 1, 1, 1, 0, 3, 3, 3, 2, 0.5, 0.5 };
     Terms t = TERMS_FILL;
-    if (clacTarget < 1 || clacTarget > 10 || clacTarget == 4) return NAN;
-    double scale = clacTarget >= 5 && clacTarget <= 7 ? initialSpot : 1;
-    double lo = LOW[clacTarget] * scale, hi = HIGH[clacTarget] * scale;
-    double fLo = pv_with(&t, clacTarget, lo, nan_only) - target_pv, fHi = pv_with(&t, clacTarget, hi, nan_only) - target_pv;
+    if (calcTarget < 1 || calcTarget > 10 || calcTarget == 4) return NAN;
+    double scale = calcTarget >= 5 && calcTarget <= 7 ? initialSpot : 1;
+    double lo = LOW[calcTarget] * scale, hi = HIGH[calcTarget] * scale;
+    double fLo = pv_with(&t, calcTarget, lo, nan_only) - target_pv, fHi = pv_with(&t, calcTarget, hi, nan_only) - target_pv;
     if (!(fLo * fHi <= 0)) return NAN;
     for (int i = 0; i < 60; i++) {
-        double mid = (lo + hi) / 2, fMid = pv_with(&t, clacTarget, mid, nan_only) - target_pv;
+        double mid = (lo + hi) / 2, fMid = pv_with(&t, calcTarget, mid, nan_only) - target_pv;
         if ((fMid < 0) == (fLo < 0)) {
             lo = mid;
             fLo = fMid;
