@@ -83,10 +83,10 @@ namespace CxxCalcLib
 
             Dictionary<double, SnowballScenarioResult> dicResult = new Dictionary<double, SnowballScenarioResult>();
             var arrGreekType = calcIn.greekType.Split(",", StringSplitOptions.TrimEntries);
-            var dicGreekType_len = 6;
+            var greekTypeCount = 6;
             for (int i = 0; i < calcIn.scenarioCount; i++)
             {
-                var spots = calcIn.spots != null ? calcIn.spots[i] : calcIn.initialSpot * (0.6 + 0.8 * i / Math.Max(calcIn.scenarioCount - 1, 1));
+                var spot = calcIn.spots != null ? calcIn.spots[i] : calcIn.initialSpot * (0.6 + 0.8 * i / Math.Max(calcIn.scenarioCount - 1, 1));
                 var scenarioResult = new SnowballScenarioResult();
 
                 int j = 0;
@@ -97,18 +97,18 @@ namespace CxxCalcLib
                 {
                     switch (gt)
                     {
-                        case "PV": scenarioResult.PV = calcResult[i * dicGreekType_len + j]; break;
-                        case "DELTA": scenarioResult.DELTA = calcResult[i * dicGreekType_len + j]; break;
-                        case "GAMMA": scenarioResult.GAMMA = calcResult[i * dicGreekType_len + j]; break;
-                        case "VEGA": scenarioResult.VEGA = calcResult[i * dicGreekType_len + j]; break;
-                        case "RHO": scenarioResult.RHO = calcResult[i * dicGreekType_len + j]; break;
-                        case "THETA": scenarioResult.THETA = calcResult[i * dicGreekType_len + j]; break;
+                        case "PV": scenarioResult.PV = calcResult[i * greekTypeCount + j]; break;
+                        case "DELTA": scenarioResult.DELTA = calcResult[i * greekTypeCount + j]; break;
+                        case "GAMMA": scenarioResult.GAMMA = calcResult[i * greekTypeCount + j]; break;
+                        case "VEGA": scenarioResult.VEGA = calcResult[i * greekTypeCount + j]; break;
+                        case "RHO": scenarioResult.RHO = calcResult[i * greekTypeCount + j]; break;
+                        case "THETA": scenarioResult.THETA = calcResult[i * greekTypeCount + j]; break;
                         default: throw new Exception("不支持计算Greek:" + gt);
                     }
                     j++;
                 }
 
-                dicResult[spots] = scenarioResult;
+                dicResult[spot] = scenarioResult;
             }
             return dicResult;
         }
