@@ -35,7 +35,7 @@ namespace CxxCalcLib
         public string greekType { get; set; } //计算主维度：PV, DELTA, GAMMA, VEGA, RHO, THETA
     }
     /// <summary>
-    /// Has no members; nothing in the shown code returns it.
+    /// Has no members, and nothing returns it.
     /// </summary>
     public class CalcOut
     {
